@@ -157,7 +157,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
         private void PrepareRawFileSimProcess(Injection injection, string actionExhaustType)
         {
             var fileName = injection.RawFileNameWithExtension;
-            var simSourceFullFilePath = Path.Combine(injection.SimSourceLocation, fileName);
+            var simSourceFullFilePath = Path.Combine(injection.SimSourceLocation ?? string.Empty, fileName);
             var experimentFullFilePath = Path.Combine(injection.ExperimentPath, fileName);
             if (string.IsNullOrWhiteSpace(injection.SimSourceLocation) || !File.Exists(simSourceFullFilePath))
             {
