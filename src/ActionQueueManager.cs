@@ -35,6 +35,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
         private readonly ILogger _logger;
         private ActionJob _activeJob;
         private bool _errorOccurred;
+        private IDisposable _experimentEventsSubscription;
 
         public ActionQueueManager(IExperimentRunMonitor experimentRunMonitor, IDataProcessManager dataProcessManager, ILoggerFactory loggerFactory)
         {
@@ -54,7 +55,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
 
             _errorOccurred = false;
 
-            experimentRunMonitor.ExperimentEvents.Subscribe(
+            _experimentEventsSubscription = experimentRunMonitor.ExperimentEvents.Subscribe(
                 OnExperimentEvent,
                 exc => this.OnExperimentError(exc),
                 () => this._logger?.LogInformation("No more experiment events"));
@@ -126,19 +127,20 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
                 }
             }
 
-            // Returns immediately if all dependencies already finished post-processing; otherwise
-            // registers a waiter released by a PostAcquisitionCompleted event.
-            if (_postProcessingCompletedManager.IsConditionMet("PreAction", dependency, _logger))
-            {
-                return;
-            }
-
             var id = Guid.NewGuid();
             try
             {
                 var waitInfo = new WaitInfo(dependency, cancellationTokenSource);
                 lock (_preActionLock)
                 {
+                    // Returns immediately if all dependencies already finished post-processing;
+                    // otherwise registers a waiter released by a PostAcquisitionCompleted event.
+                    // Both happen under the lock that event scans under, so none is missed.
+                    if (_postProcessingCompletedManager.IsConditionMet("PreAction", dependency, _logger))
+                    {
+                        return;
+                    }
+
                     _preActionWaitInfo.Add(id, waitInfo);
                 }
 
@@ -175,7 +177,12 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
                 _errorOccurred = false;
             }
 
-            _allQueuedJobsDone = null;
+            // A caller waiting for the queue is released, as nothing is left in it.
+            ProtectedAccessToQueue("ClearAll", () =>
+            {
+                _allQueuedJobsDone?.Release();
+                _allQueuedJobsDone = null;
+            });
         }
 
         private void TerminateActiveActionAndClearQueue()
@@ -241,11 +248,9 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
 
                     lock (_preActionLock)
                     {
-                        // Releases at most one waiter per completion event, then stops; removing
-                        // during foreach would break enumeration, so the break is also needed.
-                        // Other waiters whose dependencies are met stay blocked until a later
-                        // completion event.
-                        foreach (var id in _preActionWaitInfo.Keys)
+                        // Releases every waiter whose dependencies are now met; the keys are
+                        // copied, as removing during foreach would break enumeration.
+                        foreach (var id in new List<Guid>(_preActionWaitInfo.Keys))
                         {
                             var opInfo = _preActionWaitInfo[id];
                             if (_postProcessingCompletedManager.IsConditionMet("PreAction", opInfo.Dependency, _logger))
@@ -253,7 +258,6 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
                                 this._logger?.LogInformation("ActionOverlap: Release Pre-acquisition");
                                 _preActionWaitInfo.Remove(id);
                                 opInfo.TriggerSemaphore.Release();
-                                break;
                             }
                         }
                     }
@@ -383,18 +387,16 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
                     _activeJob = null;
 
                     // The wait-all semaphore is released only when the queue is empty after a job
-                    // finishes; it is then reset so it is released once.
-                    if (_allQueuedJobsDone != null)
+                    // finishes; it is then reset so it is released once. It is checked under the
+                    // queue lock, so one stored while this job was ending is not missed.
+                    ProtectedAccessToQueue("StartActionIfConditionMet finally", () =>
                     {
-                        ProtectedAccessToQueue("StartActionIfConditionMet finally", () =>
+                        if (_allQueuedJobsDone != null && _actionQueue.Count == 0)
                         {
-                            if (_actionQueue.Count == 0)
-                            {
-                                _allQueuedJobsDone.Release();
-                                _allQueuedJobsDone = null;
-                            }
-                        });
-                    }
+                            _allQueuedJobsDone.Release();
+                            _allQueuedJobsDone = null;
+                        }
+                    });
                 }
 
                 this._logger?.LogInformation("ActionOverlap: set _activeJob to null");
@@ -423,7 +425,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
         [ExcludeFromCodeCoverage]
         private void DataProcessManagerOnProcessComplete(object sender, EventArgs eventArgs)
         {
-            this._logger?.LogInformation("Action: PostAcquisitionCeAction complete for injection {0}, Type {1}", _activeJob.Injection.Id, _activeJob.Injection.Type);
+            this._logger?.LogInformation("Action: PostAcquisitionCeAction complete for injection {0}, Type {1}", _activeJob?.Injection.Id, _activeJob?.Injection.Type);
         }
 
         private T ProtectedAccessToQueue<T>(string messagePrefix, Func<T> func)
@@ -495,9 +497,11 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
             {
                 if (disposing)
                 {
-                    // Only stops the background loop; the semaphores and subscriptions are left as
+                    // Stops the background loop and the event handlers; the semaphores are left as
                     // they are.
                     _tokenSource.Cancel();
+                    _experimentEventsSubscription.Dispose();
+                    _dataProcessManager.ProcessComplete -= DataProcessManagerOnProcessComplete;
                 }
                 _disposedValue = true;
             }

@@ -26,6 +26,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
     {
         private readonly ILogger _logger;
         private string _externalProcessName;
+        private int _externalProcessId;
         private bool _isReductionProcess;
         private StringBuilder _errorBuffer;
         private bool _calledTerminate;
@@ -94,9 +95,9 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
 
             try
             {
-                // Matches by name only, so it stops the first running process with that name,
-                // which need not be the one this instance launched.
-                var existProcess = Process.GetProcessesByName(_externalProcessName).FirstOrDefault();
+                // Matches by name and by the id of the process this instance launched last, so it
+                // stops no other run of the engine.
+                var existProcess = Process.GetProcessesByName(_externalProcessName).FirstOrDefault(p => p.Id == _externalProcessId);
                 if (existProcess != null)
                 {
                     ProcessUtilities.KillProcessAndChildren(existProcess.Id);
@@ -177,14 +178,16 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
             }
             catch (Exception exception)
             {
-                // On a failed copy, waits 30 s and then spins while the target file is larger than
-                // its size at the moment of failure. It retries the copy once, and a second
+                // On a failed copy, waits 30 s and then, while the target file still grows, waits
+                // until its size holds for a second. It retries the copy once, and a second
                 // failure is only logged.
                 _logger?.LogError("DataProcessManager - Prepare Raw File Sim process error " + exception.Message);
                 var initialExperimentRawFileSize = new FileInfo(experimentFullFilePath).Length;
                 Thread.Sleep(30000);
                 while (new FileInfo(experimentFullFilePath).Length > initialExperimentRawFileSize)
                 {
+                    initialExperimentRawFileSize = new FileInfo(experimentFullFilePath).Length;
+                    Thread.Sleep(1000);
                 }
 
                 try
@@ -393,8 +396,9 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
 
             _logger?.LogInformation($"Process Info - priorityClass: {process.PriorityClass}");
 
-            // Stored for DoTerminate, which looks up the process by name.
+            // Stored for DoTerminate, which looks up the process by name and id.
             _externalProcessName = process.ProcessName;
+            _externalProcessId = process.Id;
             process.BeginErrorReadLine();
 
             if (isPostActionSynchronous)
@@ -430,10 +434,11 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
         [ExcludeFromCodeCoverage]
         private void ProcessExited(object sender, EventArgs e)
         {
-            // An exception thrown here is raised on the event thread, not to the caller of
-            // DoProcess, and ProcessComplete is skipped. Unlike the synchronous path, this path
-            // does not check _calledTerminate.
-            if (((Process)sender).ExitCode != 0)
+            // Runs on the event thread, where no caller of DoProcess can take an exception, so a
+            // failure is logged and ProcessComplete is skipped. As on the synchronous path, a
+            // non-zero exit caused by DoTerminate is no failure.
+            if (((Process)sender).ExitCode != 0 &&
+                !_calledTerminate)
             {
                 var errorBufferString = _errorBuffer.ToString();
                 var errorBufferLength = errorBufferString.Length;
@@ -441,7 +446,8 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
                     ? errorBufferString
                     : errorBufferString.Substring(0, 200);
 
-                throw new Exception(errorBufferString);
+                _logger?.LogError("DataProcessManager - process error - " + errorBufferString);
+                return;
             }
 
             ProcessComplete?.Invoke(sender, e);

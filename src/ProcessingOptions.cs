@@ -26,9 +26,8 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
             ExperimentFolder = injection.ExperimentPath;
             IsInclusionMode = injection.IsInclusionMode;
             RawFileName = injection.RawFileNameWithExtension;
-            // Uses the current culture, unlike PeakExtensionSeconds, so the decimal separator can
-            // vary by machine.
-            IntensityFactor = injection.IntensityFactor.ToString();
+            // Formatted with the invariant culture, like PeakExtensionSeconds.
+            IntensityFactor = injection.IntensityFactor.ToString(CultureInfo.InvariantCulture);
             SelectedPreferredIons = injection.SelectedPreferredIons;
             OutputXml = injection.MassListName;
             BlockId = injection.BlockId.ToString();

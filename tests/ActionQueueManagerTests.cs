@@ -44,6 +44,14 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
             _host.AcquireEnd(injection);
             Assert.True(job.DoneSemaphore.Wait(10000));
             Assert.Equal(new[] { "PostAcquisition", "PostAcquisitionCompleted" }, _host.Calls);
+
+            // An asynchronous job is done once its engine starts; the engine ends after it.
+            var asynchronous = _host.NewInjection("asynchronous.raw", synchronous: false);
+            _queue.QueueActionJob(_host.NewJob(asynchronous));
+            _host.AcquireEnd(asynchronous);
+            var engineTree = TestHost.RunningEngineTree();
+            Assert.True(SpinWait.SpinUntil(() => !engineTree.Exists(TestHost.IsRunning), 5000));
+            Thread.Sleep(500);
         }
 
         [Fact]
@@ -59,6 +67,12 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
             Assert.False(done.Wait(500));
             _host.AcquireEnd(injection);
             Assert.True(done.Wait(10000));
+
+            _queue.QueueActionJob(_host.NewJob(_host.NewInjection("pending.raw")));
+            _queue.WaitAllQueuedProcessingDone(done);
+            Assert.False(done.Wait(500));
+            _host.Events.OnNext(new ExperimentAbortedEventArgs());
+            Assert.True(done.Wait(5000));
         }
 
         [Fact]

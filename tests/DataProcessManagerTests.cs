@@ -48,11 +48,20 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
         }
 
         [Fact]
-        public void AsynchronousRunCompletesWhenTheEngineExits()
+        public void AsynchronousRunCompletesWhenTheEngineExitsOrIsTerminated()
         {
             _manager.DoProcess(_host.NewInjection("good.raw", synchronous: false), null);
             Assert.Equal(0, _completions);
             Assert.True(SpinWait.SpinUntil(() => _completions == 1, 10000));
+
+            _manager.DoProcess(_host.NewInjection("good.raw", synchronous: false), null);
+            Assert.True(_manager.DoTerminate());
+            Assert.True(SpinWait.SpinUntil(() => _completions == 2, 10000));
+
+            // A failed run is logged, as no caller is left to take its error, and does not complete.
+            _manager.DoProcess(_host.NewInjection("missing.raw", false, false), null);
+            Thread.Sleep(2500);
+            Assert.Equal(2, _completions);
         }
 
         [Fact]
@@ -71,10 +80,19 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
         }
 
         [Fact]
-        public void ReductionWithoutSimulationSourceRunsOnTheRawFileInPlace()
+        public void ReductionWithoutSimulationSourceOrWithItsOwnFolderRunsOnTheRawFileInPlace()
         {
             _manager.DoProcess(_host.NewInjection("good.raw"), null, "ByFragment");
             Assert.Equal(1, _completions);
+
+            // A raw file cannot be copied onto itself; the run waits until it stops growing.
+            var injection = _host.NewInjection("growing.raw");
+            injection.SimSourceLocation = _host.Folder;
+            var run = Task.Run(() => _manager.DoProcess(injection, null, "ByFragment"));
+            Thread.Sleep(10000);
+            File.AppendAllText(Path.Combine(_host.Folder, "growing.raw"), "more");
+            Assert.True(run.Wait(40000));
+            Assert.Equal(2, _completions);
         }
 
         [Fact]
@@ -88,6 +106,17 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
             Assert.True(_manager.DoTerminate());
             Assert.True(SpinWait.SpinUntil(() => !engineTree.Exists(TestHost.IsRunning), 300));
             Assert.True(run.Wait(5000));
+
+            // Another manager's engine, started first, runs on.
+            var other = _host.Container.Resolve<IDataProcessManager>();
+            var otherCompleted = new ManualResetEventSlim();
+            other.ProcessComplete += (sender, args) => otherCompleted.Set();
+            other.DoProcess(_host.NewInjection("other.raw", synchronous: false), null);
+            run = Task.Run(() => _manager.DoProcess(_host.NewInjection("good.raw"), null));
+            Assert.Equal(4, TestHost.RunningEngineTree(4).Count);
+            Assert.True(_manager.DoTerminate());
+            Assert.True(run.Wait(5000));
+            Assert.True(otherCompleted.Wait(5000));
         }
     }
 }

@@ -59,7 +59,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
         }
 
         [Fact]
-        public void EngineArgumentsUseTheInvariantCultureWhereTheyPromiseIt()
+        public void EngineArgumentsUseTheInvariantCulture()
         {
             var culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
@@ -68,8 +68,9 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
                 var injection = new Injection
                 {
                     InclusionPeakWindowExtensionSeconds = 2.5, ExclusionPeakWindowExtensionSeconds = 7.5,
-                    ExclusionWindowSeconds = 12.5
+                    ExclusionWindowSeconds = 12.5, IntensityFactor = 1.5
                 };
+                Assert.Equal("1.5", new ProcessingOptions(injection).IntensityFactor);
                 Assert.Equal("7.5", new ProcessingOptions(injection).PeakExtensionSeconds);
                 Assert.Equal("12.5", new ReducedProcessingOptions(injection, "ByFragment").ExclusionWindowSeconds);
 

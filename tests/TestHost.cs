@@ -15,7 +15,7 @@ using Brimerel.Xcalibur.Common.Models.Experiment.Events;
 using Brimerel.Xcalibur.Service.Contracts;
 using Brimerel.Xcalibur.Service.Contracts.DataProcess;
 
-// An experiment start or abort stops any engine process of that name, so tests run one at a time.
+// RunningEngineTree finds every engine that this test process started, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
@@ -87,10 +87,10 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
         }
 
         /// <summary>
-        /// The ids of the engine that this test process started and of its children, once both
-        /// run; read from /proc, as no process API lists children.
+        /// The ids of the engines that this test process started and of their children, once at
+        /// least size of them run; read from /proc, as no process API lists children.
         /// </summary>
-        public static List<int> RunningEngineTree()
+        public static List<int> RunningEngineTree(int size = 2)
         {
             for (var tries = 0; tries < 250; tries++)
             {
@@ -98,7 +98,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
                 var engines = running.Where(p => p.ParentId == Environment.ProcessId && p.Name.StartsWith("Brimerel"))
                     .Select(p => p.Id).ToList();
                 var tree = engines.Concat(running.Where(p => engines.Contains(p.ParentId)).Select(p => p.Id)).ToList();
-                if (tree.Count > 1)
+                if (tree.Count >= size)
                 {
                     return tree;
                 }
