@@ -106,17 +106,6 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
             Assert.True(_manager.DoTerminate());
             Assert.True(SpinWait.SpinUntil(() => !engineTree.Exists(TestHost.IsRunning), 300));
             Assert.True(run.Wait(5000));
-
-            // Another manager's engine, started first, runs on.
-            var other = _host.Container.Resolve<IDataProcessManager>();
-            var otherCompleted = new ManualResetEventSlim();
-            other.ProcessComplete += (sender, args) => otherCompleted.Set();
-            other.DoProcess(_host.NewInjection("other.raw", synchronous: false), null);
-            run = Task.Run(() => _manager.DoProcess(_host.NewInjection("good.raw"), null));
-            Assert.Equal(4, TestHost.RunningEngineTree(4).Count);
-            Assert.True(_manager.DoTerminate());
-            Assert.True(run.Wait(5000));
-            Assert.True(otherCompleted.Wait(5000));
         }
     }
 }

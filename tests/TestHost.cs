@@ -87,10 +87,10 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
         }
 
         /// <summary>
-        /// The ids of the engines that this test process started and of their children, once at
-        /// least size of them run; read from /proc, as no process API lists children.
+        /// The ids of the engine that this test process started and of its children, once both
+        /// run; read from /proc, as no process API lists children.
         /// </summary>
-        public static List<int> RunningEngineTree(int size = 2)
+        public static List<int> RunningEngineTree()
         {
             for (var tries = 0; tries < 250; tries++)
             {
@@ -98,7 +98,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess.Tests
                 var engines = running.Where(p => p.ParentId == Environment.ProcessId && p.Name.StartsWith("Brimerel"))
                     .Select(p => p.Id).ToList();
                 var tree = engines.Concat(running.Where(p => engines.Contains(p.ParentId)).Select(p => p.Id)).ToList();
-                if (tree.Count >= size)
+                if (tree.Count > 1)
                 {
                     return tree;
                 }
