@@ -30,7 +30,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
         private SemaphoreSlim _queueEmpty;
         private SemaphoreSlim _allQueuedJobsDone;
         private CancellationTokenSource _tokenSource;
-        private Policy _retryPolly;
+        private Policy _retryPolicy;
         private bool _disposedValue;
         private readonly ILogger _logger;
         private ActionJob _activeJob;
@@ -277,7 +277,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
             var tenthSecondWaitTime = TimeSpan.FromMilliseconds(100);
             // Retries queue access up to 3 more times, 100 ms apart; with a 500 ms wait per try,
             // access gives up after about 2.3 seconds.
-            _retryPolly = Policy
+            _retryPolicy = Policy
                 .Handle<Exception>()
                 .WaitAndRetry(retryCount,
                     _ => tenthSecondWaitTime,
@@ -468,7 +468,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
         {
             try
             {
-                _retryPolly.Execute(() =>
+                _retryPolicy.Execute(() =>
                 {
                     // A timed-out wait throws so the retry policy retries it; only a successful
                     // wait may be paired with ReleaseAccessToQueue.
