@@ -11,27 +11,24 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
     {
         public ReducedProcessingOptions(Injection injection, string actionExhaustType)
         {
-            var i = injection;
-
-            if (i == null)
+            if (injection == null)
             {
                 return;
             }
 
-            ExperimentName = i.ExperimentName;
-            ExperimentPath = i.ExperimentPath;
-            RawFileName = i.RawFileNameWithExtension;
-            InputXml = i.MassListName;
-            OutputXml = i.MassListNextName;
+            ExperimentName = injection.ExperimentName;
+            ExperimentPath = injection.ExperimentPath;
+            RawFileName = injection.RawFileNameWithExtension;
+            InputXml = injection.MassListName;
+            OutputXml = injection.MassListNextName;
             // Always "0" here.
             Append = "0";
             InstrumentFamily = injection.InstrumentFamily;
-            var exclusionWindowSeconds = i.ExclusionWindowSeconds;
-            var exclusionWindowSecondsString = exclusionWindowSeconds.ToString(CultureInfo.InvariantCulture);
+            var exclusionWindowSeconds = injection.ExclusionWindowSeconds;
             // A negative window is sent as an empty argument. For example, -1 gives "" and 12.5
             // gives "12.5".
-            ExclusionWindowSeconds = exclusionWindowSeconds >= 0 ? exclusionWindowSecondsString : string.Empty;
-            AutomaticallyAddIsotopes = i.AutomaticallyAddIsotopes.ToString();
+            ExclusionWindowSeconds = exclusionWindowSeconds >= 0 ? exclusionWindowSeconds.ToString(CultureInfo.InvariantCulture) : string.Empty;
+            AutomaticallyAddIsotopes = injection.AutomaticallyAddIsotopes.ToString();
             ActionExhaustType = actionExhaustType;
             SupportedModel = injection.SupportedModel;
         }
