@@ -412,8 +412,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
                 {
                     // if termination was called that can cause a non-zero exit code ie. exit code: (-1)
                     var errorBufferString = _errorBuffer.ToString();
-                    var errorBufferLength = errorBufferString.Length;
-                    errorBufferString = errorBufferLength <= 200
+                    errorBufferString = errorBufferString.Length <= 200
                         ? errorBufferString
                         : errorBufferString.Substring(0, 200);
 
@@ -441,8 +440,7 @@ namespace Brimerel.Xcalibur.Service.Module.DataProcess
                 !_calledTerminate)
             {
                 var errorBufferString = _errorBuffer.ToString();
-                var errorBufferLength = errorBufferString.Length;
-                errorBufferString = errorBufferLength <= 200
+                errorBufferString = errorBufferString.Length <= 200
                     ? errorBufferString
                     : errorBufferString.Substring(0, 200);
 
